@@ -490,6 +490,10 @@ namespace pdbxtract {
 				} catch(Exception e) {
 					throw new Exception(e.Message);
 				}
+				using(SQLiteCommand create = conn.CreateCommand()) {
+					create.CommandText = "CREATE TABLE IF NOT EXISTS " + table + " (" + String.Join(", ", (string[])fieldDefinitions.ToArray(typeof(string))) + ");";
+					create.ExecuteNonQuery();
+				}
 				var bulk = new SQLiteBulkInsert(conn, table);
 				foreach(var item in mapping) {
 					bulk.AddParameter(item.Key, item.Value);
@@ -516,9 +520,7 @@ namespace pdbxtract {
 							}
 							else {
 								q1 += item.Key + " = @p" + f + " AND ";
-								// Every non-string value is unboxed as int; a value boxed as any
-								// other type throws here.
-								cmd.Parameters.AddWithValue("@p" + f, (int)(ds.Tables[0].Rows[i].ItemArray[f]));
+								cmd.Parameters.AddWithValue("@p" + f, ds.Tables[0].Rows[i].ItemArray[f]);
 							}
 							f++;
 						}
