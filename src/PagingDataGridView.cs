@@ -214,6 +214,7 @@ namespace pdbxtract
 			if (f == null)
 			{
 				sqlQuery = "SELECT * FROM " + dbExplorer.GetPrimaryTableName();
+				if (!string.IsNullOrEmpty(GetSortQuery())) sqlQuery += " ORDER BY " + GetSortQuery();
 			}
 			// use filter information:
 			else
@@ -229,10 +230,10 @@ namespace pdbxtract
 				sqlQuery = "SELECT " + f.fields + " FROM " + f.tables + " WHERE " + f.clause + " ORDER BY ";
 				if (!string.IsNullOrEmpty(GetSortQuery())) sqlQuery += " " + GetSortQuery();
 				else sqlQuery += f.orderby;
-
-				// get only the appropriate rows for this page
-				sqlQuery += (" LIMIT " + ((n-1) * rowsPerPage) + "," + rowsPerPage);
 			}
+
+			// get only the appropriate rows for this page
+			sqlQuery += (" LIMIT " + ((n-1) * rowsPerPage) + "," + rowsPerPage);
 			
 			// query the database
 			DataTable table;
@@ -287,7 +288,7 @@ namespace pdbxtract
 			GoToPageNumber(currentPage);
 			
 			// indicate the new sort order in the column header
-			if (Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection == SortOrder.None || Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection == SortOrder.Descending)
+			if (query.EndsWith(" ASC"))
 				Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection = SortOrder.Ascending;
 			else
 				Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection = SortOrder.Descending;
