@@ -19,23 +19,6 @@ namespace pdbxtract {
 		private bool isTransacted;
 		private SQLiteTransaction trans;
 
-		/// <summary>
-		/// A pending transaction is committed, never rolled back, whether the object is closed or
-		/// finalized.
-		/// </summary>
-		~SqliteDbExplorer()
-		{
-			if(isTransacted) {
-				if(trans != null) {
-					trans.Commit();
-				}
-			}
-
-			if(conn != null) {
-				conn.Close();
-			}
-		}
-		
 		public FilterQuery filterQuery;
 		public string searchQuery = "";
 		public string sortQuery = "";
@@ -86,7 +69,9 @@ namespace pdbxtract {
 				return;
 			}
 
-			// Nulling both fields makes a second close() or the finalizer do nothing more.
+			// A pending transaction is committed here and never rolled back; an explorer dropped
+			// without close() leaves it to SQLite, which rolls it back. Nulling both fields makes a
+			// second close() do nothing more.
 			if(trans != null) {
 				trans.Commit();
 				trans = null;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace pdbxtract {
@@ -49,6 +50,29 @@ namespace pdbxtract {
 			db.close();
 			Assert.Equal(1, other.GetUnFilteredRowCount());
 			other.close();
+		}
+
+		// Each explorer is left with a table created in its pending transaction, on a file of its own.
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void DropTransacted(int count)
+		{
+			for(int i = 0; i < count; i++) {
+				new SqliteDbExplorer(path + i, true, null, true).ExecuteNonquery("CREATE TABLE t (x TEXT)");
+			}
+		}
+
+		[Fact]
+		public void DroppedTransactedExplorerIsNotCommitted()
+		{
+			DropTransacted(10);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			for(int i = 0; i < 10; i++) {
+				SqliteDbExplorer db = new SqliteDbExplorer(path + i, false, null, false);
+				Assert.False(db.HasTable("t"));
+				db.close();
+				File.Delete(path + i);
+			}
 		}
 
 		[Fact]
