@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace pdbxtract {
@@ -466,8 +467,7 @@ namespace pdbxtract {
 					mapping.Add(dc.ColumnName, System.Data.DbType.DateTime);
 				}
 			}
-			{
-				SQLiteConnection conn = OpenDatabase();
+			using(SQLiteConnection conn = OpenDatabase()) {
 				try {
 					using(XmlReader xr = XmlReader.Create(xmlPath, SafeXmlSettings())) {
 						ds.ReadXml(xr, System.Data.XmlReadMode.IgnoreSchema);
@@ -499,13 +499,11 @@ namespace pdbxtract {
 						foreach(var item in mapping) {
 							if(item.Value == System.Data.DbType.String) {
 								q1 += item.Key + " = @p" + f + " AND ";
-								// The f-th mapping entry is read from the f-th row value, so
-								// positions match only while every column is mapped.
-								cmd.Parameters.AddWithValue("@p" + f, (string)(ds.Tables[0].Rows[i].ItemArray[f]));
+								cmd.Parameters.AddWithValue("@p" + f, (string)(ds.Tables[0].Rows[i][item.Key]));
 							}
 							else {
 								q1 += item.Key + " = @p" + f + " AND ";
-								cmd.Parameters.AddWithValue("@p" + f, ds.Tables[0].Rows[i].ItemArray[f]);
+								cmd.Parameters.AddWithValue("@p" + f, ds.Tables[0].Rows[i][item.Key]);
 							}
 							f++;
 						}
@@ -517,13 +515,16 @@ namespace pdbxtract {
 						SQLiteDataReader rdr = cmd.ExecuteReader();
 						if(rdr.HasRows) {
 							rdr.Close();
+							cmd.Dispose();
 							continue;
 						}
 						else {
 							rdr.Close();
+							cmd.Dispose();
 						}
 					}
-					bulk.Insert(ds.Tables[0].Rows[i].ItemArray);
+					// The values go in mapping order, the order of the bulk insert's parameters.
+					bulk.Insert(mapping.Keys.Select(k => ds.Tables[0].Rows[i][k]).ToArray());
 					var cmd2 = new SQLiteCommand(conn);
 					// Read after each insert, so lastInsertId ends as the rowid of the last row
 					// taken in.
@@ -533,6 +534,7 @@ namespace pdbxtract {
 						lastInsertId = (long)r2.GetInt64(0);
 					}
 					r2.Close();
+					cmd2.Dispose();
 					numRowsInserted++;
 				}
 				// Rows still held by the bulk insert are written before the connection closes.
