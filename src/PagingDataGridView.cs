@@ -60,6 +60,7 @@ namespace pdbxtract
 			{
 				components.Dispose();
 			}
+			if (disposing && dbExplorer != null) dbExplorer.close();
 			base.Dispose( disposing );
 		}
 
