@@ -451,11 +451,8 @@ namespace pdbxtract {
 					|| (dc.DataType == typeof(uint))
 					|| (dc.DataType == typeof(long)) 
 					|| (dc.DataType == typeof(ushort))
-					|| (dc.DataType == typeof(uint)) 
 					|| (dc.DataType == typeof(ulong))
-					|| (dc.DataType == typeof(int)) 
 					|| (dc.DataType == typeof(byte))
-					|| (dc.DataType == typeof(byte)) 
 					|| (dc.DataType == typeof(sbyte))
 					) {
 					// bool and all the listed integer types are bound as Int32.
@@ -531,7 +528,7 @@ namespace pdbxtract {
 					cmd2.CommandText = "SELECT last_insert_rowid()";
 					SQLiteDataReader r2 = cmd2.ExecuteReader();
 					while(r2.Read()) {
-						lastInsertId = (long)r2.GetInt64(0);
+						lastInsertId = r2.GetInt64(0);
 					}
 					r2.Close();
 					cmd2.Dispose();
