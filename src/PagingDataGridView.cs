@@ -237,11 +237,9 @@ namespace pdbxtract
 			sqlQuery += (" LIMIT " + ((n-1) * rowsPerPage) + "," + rowsPerPage);
 			
 			// query the database
-			DataTable table;
 			try
 			{
-				table = dbExplorer.GetDataTable(sqlQuery);
-				SetDataTable(table);
+				SetDataTable(dbExplorer.GetDataTable(sqlQuery));
 			}
 			catch (Exception e)
 			{
@@ -452,8 +450,7 @@ namespace pdbxtract
 
 			// clear existing sort settings because we want to sort by IsSearchMatch
 			dbExplorer.ClearSortQuery();
-			string q = BuildSortQuery("IsSearchMatch", true);
-			dbExplorer.sortQuery = q;
+			dbExplorer.sortQuery = BuildSortQuery("IsSearchMatch", true);
 
 			GoToPageNumber(currentPage);
 			
