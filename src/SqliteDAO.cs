@@ -17,7 +17,6 @@ namespace pdbxtract {
 		private string PrimaryTableName;
 		private string ConnString;
 		private SQLiteConnection conn;
-		private bool isTransacted;
 		private SQLiteTransaction trans;
 
 		public FilterQuery filterQuery;
@@ -31,7 +30,6 @@ namespace pdbxtract {
 			DatabasePath = dbPath;
 			// The path is pasted into the connection string as is.
 			ConnString = "Data Source=" + dbPath + ";Version=3";
-			isTransacted = transacted;
 			if(createIfNotExist) {
 				try {
 					// Only an empty file is made here; SQLite opens a zero-length file as an empty
